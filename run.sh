@@ -10,7 +10,7 @@ dotnet build stubs/NomadServer -nologo -v q
 certificate=$(mktemp --suffix=.pem)
 dotnet stubs/NomadServer/bin/Debug/net10.0/NomadServer.dll "${FOLDER:-stubs/RangerClient/bin/Debug/net48}" "${VERSION:-1.0.0}" "${RELEASE:-1}" "$certificate" &
 server=$!
-trap 'kill $server; rm -f "$certificate"' EXIT
+trap 'kill $server 2>/dev/null; rm -f "$certificate"' EXIT
 for _ in $(seq 100); do (exec 3<>/dev/tcp/localhost/8443) 2>/dev/null && break; sleep 0.3; done
 cert-sync --quiet --user "$certificate"
 case "${1:-}" in

@@ -27,7 +27,7 @@ namespace UnityEngine.UIElements
 
     public sealed class KeyDownEvent : EventBase { public KeyCode keyCode; }
 
-    public sealed class ChangeEvent<T> : EventBase { public T previousValue, newValue; }
+    public sealed class ChangeEvent<T> : EventBase { public T newValue; }
 
     public class VisualElement
     {
@@ -107,7 +107,7 @@ namespace UnityEngine.UIElements
         public bool value
         {
             get => state;
-            set { if (state == value) return; var e = new ChangeEvent<bool> { previousValue = state, newValue = value }; state = value; SendEvent(e); }
+            set { if (state == value) return; var e = new ChangeEvent<bool> { newValue = value }; state = value; SendEvent(e); }
         }
         public void SetValueWithoutNotify(bool newValue) => state = newValue;
         public void RegisterValueChangedCallback(Action<ChangeEvent<bool>> callback) => RegisterCallback(callback);

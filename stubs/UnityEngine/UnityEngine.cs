@@ -37,9 +37,7 @@ namespace UnityEngine
             GetType().GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null)?.Invoke(this, null);
     }
 
-    public class Behaviour : Component { }
-
-    public class MonoBehaviour : Behaviour { }
+    public class MonoBehaviour : Component { }
 
     public sealed class GameObject : Object
     {
@@ -55,7 +53,7 @@ namespace UnityEngine
         public Component AddComponent(Type type)
         {
             foreach (RequireComponent required in type.GetCustomAttributes(typeof(RequireComponent), true))
-                if (!components.Any(c => required.m_Type0.IsInstanceOfType(c))) AddComponent(required.m_Type0);
+                if (!components.Any(c => required.requiredType.IsInstanceOfType(c))) AddComponent(required.requiredType);
             var component = (Component)Activator.CreateInstance(type);
             component.gameObject = this;
             components.Add(component);
@@ -67,8 +65,8 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class RequireComponent : Attribute
     {
-        public Type m_Type0;
-        public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
+        public Type requiredType;
+        public RequireComponent(Type requiredComponent) { requiredType = requiredComponent; }
     }
 
     /// <summary>
@@ -106,12 +104,6 @@ namespace UnityEngine
         {
             internal readonly ConcurrentQueue<Action> work = new ConcurrentQueue<Action>();
             public override void Post(SendOrPostCallback callback, object state) => work.Enqueue(() => callback(state));
-            public override void Send(SendOrPostCallback callback, object state)
-            {
-                if (Current == this) { callback(state); return; }
-                using (var done = new ManualResetEventSlim())
-                { work.Enqueue(() => { try { callback(state); } finally { done.Set(); } }); done.Wait(); }
-            }
         }
     }
 
@@ -124,7 +116,7 @@ namespace UnityEngine
         public static void Quit() => PlayerLoop.Quit();
     }
 
-    public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
+    public enum FullScreenMode { Windowed }
 
     public static class Screen
     {
@@ -133,7 +125,7 @@ namespace UnityEngine
         public static void SetResolution(int width, int height, FullScreenMode fullscreenMode) { Screen.width = width; Screen.height = height; }
     }
 
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum CursorLockMode { None }
 
     public static class Cursor
     {
@@ -141,7 +133,7 @@ namespace UnityEngine
         public static bool visible = true;
     }
 
-    public enum KeyCode { None = 0, Return = 13, Escape = 27 }
+    public enum KeyCode { None, Return }
 
     public struct Color
     {
