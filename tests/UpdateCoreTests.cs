@@ -29,14 +29,14 @@ public sealed class UpdateCoreTests : IDisposable
     public void Dispose() { if (Directory.Exists(folder)) Directory.Delete(folder, true); }
 
     /// <summary>Publishes a release of the client's two required files and a data file, signed with the development key.</summary>
-    Dictionary<string, byte[]> Publish(long release, string data, string version = "1.0.0")
+    Dictionary<string, byte[]> Publish(long release, string data)
     {
         var files = Path.Combine(folder, "release" + release + data);
         Directory.CreateDirectory(Path.Combine(files, "data"));
         File.WriteAllText(Path.Combine(files, "RangerClient.exe"), "client");
         File.WriteAllBytes(Path.Combine(files, "UnityPlayer.dll"), new byte[0]);
         File.WriteAllText(Path.Combine(files, "data", "level.txt"), data);
-        return ReleasePublisher.Publish(files, version, release, File.ReadAllText("DevelopmentKey.xml"));
+        return ReleasePublisher.Publish(files, "1.0." + release, release, File.ReadAllText("DevelopmentKey.xml"));
     }
 
     UpdateCore Core() => new UpdateCore(Root, Endpoint, File.ReadAllText("Resources/Ralvalia/UpdatePublicKey.xml"), new HttpClient(new Handler(request =>
