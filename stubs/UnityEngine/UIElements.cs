@@ -69,7 +69,7 @@ namespace UnityEngine.UIElements
         {
             if (generateVisualContent == null) return;
             var context = new MeshGenerationContext();
-            generateVisualContent?.Invoke(context);
+            generateVisualContent(context);
             painter2D = context.painter2D;
         }
 
