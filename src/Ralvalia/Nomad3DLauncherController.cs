@@ -265,7 +265,7 @@ namespace Ralvalia
                 startInfo.EnvironmentVariables["RALVALIA_GAME_TICKET"] = session.ticket;
                 startInfo.EnvironmentVariables["RALVALIA_GAME_USER"] = session.name;
                 startInfo.EnvironmentVariables["RALVALIA_INVERT_Y"] = Q<Toggle>("invert-y").value ? "1" : "0";
-                Process.Start(startInfo);
+                Process.Start(startInfo)?.Dispose();
                 // A ticket serves one launch. Starting the game again needs a new login.
                 Logout();
                 Q<Label>("update-status").text = "Jocul a fost pornit.";
