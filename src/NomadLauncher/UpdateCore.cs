@@ -27,7 +27,7 @@ namespace NomadLauncher {
    // Relative names resolve against endpoint. Its last path segment is kept only if it ends with
    // '/'.
    if(endpoint.Scheme!="https")throw new ArgumentException("Updates require HTTPS.");
-   this.root=System.IO.Path.GetFullPath(root);this.endpoint=endpoint;key=publicKey;this.http=http;this.gameRunning=gameRunning;
+   this.root=Path.GetFullPath(root);this.endpoint=endpoint;key=publicKey;this.http=http;this.gameRunning=gameRunning;
   }
   public static T ReadJson<T>(byte[] bytes){using(MemoryStream stream=new MemoryStream(bytes))return(T)new DataContractJsonSerializer(typeof(T)).ReadObject(stream);}
   public static byte[] WriteJson<T>(T value){using(MemoryStream stream=new MemoryStream()){new DataContractJsonSerializer(typeof(T)).WriteObject(stream,value);return stream.ToArray();}}

@@ -12,7 +12,7 @@ using UnityEngine.UIElements;
 
 namespace Ralvalia
 {
-    [System.Serializable]
+    [Serializable]
     public sealed class LauncherConfiguration
     {
         public string apiBase = "https://nomad.example";
