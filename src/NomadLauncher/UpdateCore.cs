@@ -270,7 +270,7 @@ namespace NomadLauncher {
    public override bool CanRead{get{return true;}}public override bool CanSeek{get{return false;}}public override bool CanWrite{get{return false;}}
    public override long Length{get{throw new NotSupportedException();}}public override long Position{get{return total;}set{throw new NotSupportedException();}}
    public override void Flush(){}public override long Seek(long offset,SeekOrigin origin){throw new NotSupportedException();}public override void SetLength(long value){throw new NotSupportedException();}
-   public override void Write(byte[] b,int o,int c){throw new NotSupportedException();}
+   public override void Write(byte[] buffer,int offset,int count){throw new NotSupportedException();}
   }
  }
 }
