@@ -55,7 +55,7 @@ public sealed class UpdateCoreTests : IDisposable
         Assert.Equal(3, first.DownloadedFiles);
         Assert.Equal(Path.Combine(Root, "versions", File.ReadAllText(Path.Combine(Root, "current.txt"))), first.Installed.Directory);
         var found = Core().FindInstalled();
-        Assert.Equal(first.Installed.EnvelopeHash, found.EnvelopeHash);
+        Assert.Equal(first.Installed.PayloadHash, found.PayloadHash);
         Assert.True(Core().VerifyInstalled(found, CancellationToken.None));
 
         var again = Update(Publish(1, "one"));

@@ -57,7 +57,7 @@ namespace NomadLauncher {
    }
    if(total>8589934592L||!paths.Contains("RangerClient.exe")||!paths.Contains("UnityPlayer.dll"))throw new InvalidDataException("Incomplete update.");
    // Identity is the hash of the signed payload, not of the envelope bytes.
-   return new Installation{Manifest=manifest,Envelope=bytes,EnvelopeHash=HashBytes(payload)};
+   return new Installation{Manifest=manifest,Envelope=bytes,PayloadHash=HashBytes(payload)};
   }
   public static void ValidateRelative(string path)
   {
@@ -136,12 +136,12 @@ namespace NomadLauncher {
     var bytes=await FetchManifest(token).ConfigureAwait(false);latest=VerifyEnvelope(bytes);
     // Blocks rollback. A lower release number is refused, and so is the same release number with a
     // different signed payload.
-    if(previous!=null&&(latest.Manifest.Release<previous.Manifest.Release||(latest.Manifest.Release==previous.Manifest.Release&&latest.EnvelopeHash!=previous.EnvelopeHash)))
+    if(previous!=null&&(latest.Manifest.Release<previous.Manifest.Release||(latest.Manifest.Release==previous.Manifest.Release&&latest.PayloadHash!=previous.PayloadHash)))
      throw new InvalidDataException("An older or conflicting release was rejected.");
    }
    catch(Exception error)
    {token.ThrowIfCancellationRequested();if(previousValid)return new UpdateResult{Installed=previous,UsedInstalledVersion=true,UpdateError=error.Message};throw;}
-   if(previousValid&&previous.EnvelopeHash==latest.EnvelopeHash)return new UpdateResult{Installed=previous};
+   if(previousValid&&previous.PayloadHash==latest.PayloadHash)return new UpdateResult{Installed=previous};
    if(gameRunning())throw new IOException("Close the game before updating.");
    var reuse=new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);long downloadTotal=0;
    foreach(var file in latest.Manifest.Files)
