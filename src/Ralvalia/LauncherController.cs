@@ -42,7 +42,7 @@ namespace Ralvalia
         /// client and no launch in progress.
         /// </summary>
         public bool Ready => verified && session != null && DateTime.UtcNow < expires && !GameRunning() && !launching;
-        string Root => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NomadRanger");
+        string InstallRoot => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NomadRanger");
         T Q<T>(string name) where T : VisualElement => root.Q<T>(name);
 
         void OnEnable()
@@ -71,7 +71,7 @@ namespace Ralvalia
             // it was built for. The 20-minute timeout is sized for downloads; sign-in adds its own
             // 30-second limit.
             http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromMinutes(20) };
-            updater = new UpdateCore(Root, new Uri(configuration.updateBase),
+            updater = new UpdateCore(InstallRoot, new Uri(configuration.updateBase),
                 Resources.Load<TextAsset>("Ralvalia/UpdatePublicKey").text, http, GameRunning);
             accounts = new AccountService(http, configuration);
 
